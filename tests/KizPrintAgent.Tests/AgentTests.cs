@@ -59,14 +59,18 @@ namespace KizPrintAgent.Tests
             MainThread = new Thread(() => Program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null)) { IsBackground = true };
             MainThread.SetApartmentState(ApartmentState.STA);
             MainThread.Start();
-            while (Program.GetField("_trayIcon", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null) Thread.Sleep(100);
-            Token = (string)Program.GetField("Token", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            while (Field("_trayIcon") == null) Thread.Sleep(100);
+            Token = (string)Field("Token");
+        }
+
+        private static object Field(string name)
+        {
+            return Program.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         }
 
         public ToolStripMenuItem Item(string text)
         {
-            NotifyIcon tray = (NotifyIcon)Program.GetField("_trayIcon", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            return tray.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == text);
+            return ((NotifyIcon)Field("_trayIcon")).ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == text);
         }
     }
 
