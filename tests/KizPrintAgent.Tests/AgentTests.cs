@@ -17,7 +17,6 @@ using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 [assembly: TestCaseOrderer("KizPrintAgent.Tests.ByName", "KizPrintAgent.Tests")]
 
 namespace KizPrintAgent.Tests
@@ -159,6 +158,11 @@ namespace KizPrintAgent.Tests
             }
         }
 
+        private static int QueuedJobs()
+        {
+            return Run("lpstat", "-W all -o " + Agent.Printer).Split('\n').Length;
+        }
+
         [Fact]
         public void Job1_StartsAndReportsHealth()
         {
@@ -210,7 +214,7 @@ namespace KizPrintAgent.Tests
         {
             string pdfFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
             DateTime start = DateTime.Now.AddSeconds(-1);
-            int jobsBefore = Run("lpstat", "-W all -o " + Agent.Printer).Split('\n').Length;
+            int jobsBefore = QueuedJobs();
             byte[] png = Png(685, 472);
             string requestId = Guid.NewGuid().ToString();
 
@@ -220,7 +224,7 @@ namespace KizPrintAgent.Tests
             Assert.Equal(200, first.Status);
             Assert.Equal(true, first.Json["ok"]);
             Assert.Equal(200, again.Status);
-            Assert.Equal(jobsBefore + 1, Run("lpstat", "-W all -o " + Agent.Printer).Split('\n').Length);
+            Assert.Equal(jobsBefore + 1, QueuedJobs());
             string pdf = null;
             for (int tries = 0; pdf == null && tries < 60; tries++, Thread.Sleep(500))
             {
