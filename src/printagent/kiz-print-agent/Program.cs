@@ -333,8 +333,8 @@ namespace KizPrintAgent
             Guid requestId;
             try
             {
-                JavaScriptSerializer arrSerializer = new JavaScriptSerializer { MaxJsonLength = MAX_BODY_BYTES };
-                payload = arrSerializer.Deserialize<PrintRequest>(Encoding.UTF8.GetString(body));
+                JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = MAX_BODY_BYTES };
+                payload = serializer.Deserialize<PrintRequest>(Encoding.UTF8.GetString(body));
                 if (payload == null || !Guid.TryParseExact(payload.requestId, "D", out requestId) || string.IsNullOrEmpty(payload.printer) || string.IsNullOrEmpty(payload.imageBase64)) throw new FormatException();
                 png = Convert.FromBase64String(payload.imageBase64);
                 if (!IsLabelPng(png)) throw new FormatException();
@@ -447,20 +447,20 @@ namespace KizPrintAgent
                     int offset = initialCount;
                     while (offset < contentLength)
                     {
-                        int readBack = stream.Read(body, offset, contentLength - offset);
-                        if (readBack <= 0 || deadline.ElapsedMilliseconds > 4000) return false;
-                        offset += readBack;
+                        int readCount = stream.Read(body, offset, contentLength - offset);
+                        if (readCount <= 0 || deadline.ElapsedMilliseconds > 4000) return false;
+                        offset += readCount;
                     }
                 }
                 return true;
             }
         }
 
-        private static int FindHeaderEnd(byte[] arr)
+        private static int FindHeaderEnd(byte[] bytes)
         {
-            for (int i = 0; i <= arr.Length - 4; i++)
+            for (int i = 0; i <= bytes.Length - 4; i++)
             {
-                if (arr[i] == 13 && arr[i + 1] == 10 && arr[i + 2] == 13 && arr[i + 3] == 10) return i;
+                if (bytes[i] == 13 && bytes[i + 1] == 10 && bytes[i + 2] == 13 && bytes[i + 3] == 10) return i;
             }
             return -1;
         }
