@@ -196,8 +196,7 @@ namespace KizPrintAgent
                     if (rk == null) return;
                     if (enable)
                     {
-                        string exePath = Application.ExecutablePath;
-                        rk.SetValue(REG_APP_NAME, "\"" + exePath + "\"");
+                        rk.SetValue(REG_APP_NAME, "\"" + Application.ExecutablePath + "\"");
                     }
                     else
                     {
@@ -285,9 +284,7 @@ namespace KizPrintAgent
                         {
                             if (method == "GET" && path == "/health")
                             {
-                                var printers = InstalledPrinters();
-                                string defaultPrinter = new PrinterSettings().PrinterName;
-                                WriteHttpResponse(stream, 200, "OK", origin, new { ok = true, version = VERSION, printers = printers, defaultPrinter = defaultPrinter });
+                                WriteHttpResponse(stream, 200, "OK", origin, new { ok = true, version = VERSION, printers = InstalledPrinters(), defaultPrinter = new PrinterSettings().PrinterName });
                             }
                             else if (method == "POST" && path == "/print-image")
                             {
